@@ -14,7 +14,7 @@ namespace Plugin.SpeechToText
         private readonly OpenAIAPI api;
         private readonly double chatTemp;
 
-        public OpenAIHelper(string apiKey, string language, string audioPrompt = "", double audioTemp = 0.1, double chatTemp = 0.1)
+        public OpenAIHelper(string apiKey, string language, string audioPrompt = "", double audioTemp = 0.1, double chatTemp = 0.1, string apiUrl = "")
         {
             api = new OpenAIAPI(apiKey);
 
@@ -22,6 +22,7 @@ namespace Plugin.SpeechToText
             if (!string.IsNullOrWhiteSpace(language) && language != "auto") api.Transcriptions.DefaultRequestArgs.Language = language;
             if (!string.IsNullOrWhiteSpace(audioPrompt)) api.Transcriptions.DefaultRequestArgs.Prompt = audioPrompt;
             api.Transcriptions.DefaultRequestArgs.Temperature = audioTemp;
+            if (!string.IsNullOrWhiteSpace(apiUrl)) api.ApiUrlFormat = apiUrl;
             this.chatTemp = chatTemp;
         }
 
@@ -35,7 +36,7 @@ namespace Plugin.SpeechToText
         {
             // Blocks the calling thread until the upload and transcription finish; a failed
             // request surfaces as an exception here.
-            string resultText = api.Transcriptions.GetAsFormatAsync(filename, format: format).Result;
+            string resultText = api.Transcriptions.GetAsFormatAsync(filename, responseFormat: format).Result;
             // Only plain text is reflowed. Other formats are returned unchanged, because inserting
             // line breaks would corrupt their structure.
             if (format == "text")

@@ -50,6 +50,13 @@ namespace Plugin.SpeechToText
                 return IniFile.ReadString("SpeechToText", "AudioPrompt", "");
             }
         }
+        public string ApiUrl
+        {
+            get
+            {
+                return IniFile.ReadString("SpeechToText", "ApiUrl", "");
+            }
+        }
         public string Language
         {
             get

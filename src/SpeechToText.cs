@@ -81,7 +81,7 @@ namespace Plugin.SpeechToText
                 // without a reload.
                 Settings settings = new Settings();
 
-                OpenAIHelper api = new OpenAIHelper(settings.ApiKey, settings.Language, settings.AudioPrompt, settings.AudioTemperature, settings.ChatTemperature);
+                OpenAIHelper api = new OpenAIHelper(settings.ApiKey, settings.Language, settings.AudioPrompt, settings.AudioTemperature, settings.ChatTemperature, settings.ApiUrl);
                 string resultText = api.GetTextFromAudio(finalFilename, settings.Format);
 
                 // The transcript is written before post-processing starts, so a failed chat call
