@@ -29,8 +29,10 @@ namespace Plugin.SpeechToText
         {
             // open a form to enter your API key.
 
-            var form = new frmConfigure();
-            _ = form.ShowDialog();
+            using (var form = new frmConfigure())
+            {
+                _ = form.ShowDialog();
+            }
         }
 
         /// <summary>
