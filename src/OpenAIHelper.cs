@@ -67,8 +67,7 @@ namespace Plugin.SpeechToText
             chat.AppendUserInput(prompt);
 
             // Puts each sentence on its own line, the same as plain-text transcripts.
-            string resultText = chat.GetResponseFromChatbotAsync().Result.Replace(". ", "." + Environment.NewLine);
-            return resultText;
+            return chat.GetResponseFromChatbotAsync().Result.Replace(". ", "." + Environment.NewLine);
         }
     }
 }

@@ -114,7 +114,7 @@ namespace Plugin.SpeechToText
             {
                 // Stored as an integer in tenths, e.g. 3 gives 0.3. Only one decimal place can be
                 // represented, and a missing entry gives 0.
-                return (double)IniFile.ReadInteger("SpeechToText", "AudioTemperature", 0)/10d;
+                return IniFile.ReadInteger("SpeechToText", "AudioTemperature", 0) / 10d;
             }
             
         }
@@ -123,7 +123,7 @@ namespace Plugin.SpeechToText
             get
             {
                 // Same tenths scaling as AudioTemperature, e.g. 7 gives 0.7.
-                return ((double)IniFile.ReadInteger("SpeechToText", "ChatTemperature", 0))/10d;
+                return IniFile.ReadInteger("SpeechToText", "ChatTemperature", 0) / 10d;
             }            
         }
     }
