@@ -31,7 +31,7 @@ namespace Plugin.SpeechToText
 
             using (var form = new frmConfigure())
             {
-                _ = form.ShowDialog();
+                form.ShowDialog();
             }
         }
 
@@ -96,7 +96,7 @@ namespace Plugin.SpeechToText
                     resultText = api.GetChatResponse(resultText, settings.Prompt, settings.Model);
                     System.IO.File.WriteAllText(postProcessed, resultText);
                     LogManager.Instance.LogMessage("INFO", "[Plugin.SpeechToText] post processing finished.");
-                };
+                }
             } catch (Exception e)
             {
                 // Only the message is logged, without the file name or stack trace.
